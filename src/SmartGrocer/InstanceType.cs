@@ -1,0 +1,3 @@
+namespace SmartGrocer {
+	public enum InstanceType { CS, HQ, SS }
+}

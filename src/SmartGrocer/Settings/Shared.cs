@@ -1,0 +1,5 @@
+namespace SmartGrocer.Settings {
+	public class Shared {
+		public static string ClientUpdatePath { get; set; }
+	}
+}

@@ -1,0 +1,13 @@
+// Stand-in for the CliSharp library: names a command class.
+namespace CliSharp {
+	[AttributeUsage(AttributeTargets.Class)]
+	public class CliCommandAttribute : Attribute {
+		public string Name { get; }
+		public string Description { get; }
+
+		public CliCommandAttribute(string name, string description) {
+			Name = name;
+			Description = description;
+		}
+	}
+}
