@@ -23,7 +23,7 @@ namespace SgCli.Tests {
 			var (code, output) = _sgcli.Run("uptime");
 			Assert.Equal(0, code);
 			Assert.Matches(@"^Uptime: .*\d+ seconds", output);
-			Assert.Matches(@"^Uptime: .*\d+\.\d+s", _sgcli.Run("uptime", "-m").Output);
+			Assert.Matches(@"^Uptime: .*\d+\.\d{3}s", _sgcli.Run("uptime", "-m").Output);
 		}
 
 		[Fact]
