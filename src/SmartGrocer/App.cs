@@ -1,4 +1,8 @@
 using ServiceStack;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Xml;
 using SmartGrocer.Data;

@@ -1,3 +1,4 @@
+using System;
 using NLog;
 using System.Data.SqlClient;
 using System.Reflection;

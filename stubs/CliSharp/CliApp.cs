@@ -1,4 +1,7 @@
 // Stand-in for the CliSharp library: runs the [CliCommand] class of the entry assembly that args[0] names.
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 
 namespace CliSharp {

@@ -1,4 +1,6 @@
 // Stand-in for the CliSharp library: names a command class.
+using System;
+
 namespace CliSharp {
 	[AttributeUsage(AttributeTargets.Class)]
 	public class CliCommandAttribute : Attribute {

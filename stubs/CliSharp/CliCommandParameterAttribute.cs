@@ -1,4 +1,6 @@
 // Stand-in for the CliSharp library: names a command's parameter property.
+using System;
+
 namespace CliSharp {
 	[AttributeUsage(AttributeTargets.Property)]
 	public class CliCommandParameterAttribute : Attribute {

@@ -1,4 +1,8 @@
 // Stands in for SQL Server: SqlServer -port N [-backup DIR] [-db NAME[=SCRIPT.sql]]...
+using System;
+using System.IO;
+using System.Threading;
+
 namespace SqlServer {
 	class Program {
 		static void Main(string[] args) {

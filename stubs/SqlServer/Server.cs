@@ -1,9 +1,14 @@
 // Stands in for SQL Server: each database is an in-memory SQLite database; master holds the catalog that
 // statements naming sys. read, and the server statements that SQLite lacks are done here.
 using Microsoft.Data.Sqlite;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 
 namespace SqlServer {
 	public class Server : IDisposable {

@@ -1,5 +1,9 @@
 // Stands in for SQL Server: one client's TDS 7.4 messages, as far as SqlClient uses them (PRELOGIN with no
 // encryption, LOGIN7, SQL batches and sp_executesql calls with NVARCHAR parameters).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 
@@ -75,7 +79,7 @@ namespace SqlServer {
 
 		void Batch(byte[] data, BinaryWriter w) {
 			int headers = BitConverter.ToInt32(data, 0);
-			Answer(w, Unicode.GetString(data, headers, data.Length - headers), new Dictionary<string, object>(), false);
+			Answer(w, Unicode.GetString(data, headers, data.Length - headers), null, false);
 		}
 
 		// sp_executesql (ProcID 0xFFFF 10): the statement, the declarations, then the named values; or a

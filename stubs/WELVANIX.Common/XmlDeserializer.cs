@@ -1,6 +1,8 @@
 // Stand-in for the vendor's XML deserializer: creates the type that XmlSerializer named and sets its
 // public properties back, static ones included.
+using System;
 using System.Globalization;
+using System.IO;
 using System.Reflection;
 using System.Xml;
 

@@ -1,5 +1,6 @@
 // Stand-in for the vendor's XML serializer: a root naming the object's type, and an element per public
 // property, static ones included.
+using System;
 using System.Globalization;
 using System.Reflection;
 using System.Xml;

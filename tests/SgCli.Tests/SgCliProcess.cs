@@ -1,4 +1,6 @@
+using System;
 using System.Diagnostics;
+using System.IO;
 
 namespace SgCli.Tests {
 	// a copy of SgCli's output folder with its own InstanceData, run as the program is run

@@ -1,3 +1,4 @@
+using System;
 using Dapper;
 
 namespace SmartGrocer.Data.AppDb {
