@@ -12,7 +12,6 @@ namespace SgCli.Commands.Db {
 
 		public int Execute() {
 			var csb = new SqlConnectionStringBuilder(App.Instance.Connection.AppConnectString);
-			string dbName = csb.InitialCatalog;
 			// sp_configure must run against master, so the catalog from the app connection is
 			// replaced.
 			csb.InitialCatalog = "master";
